@@ -122,32 +122,30 @@ namespace NSubtitles
 			int index = 1;
 			foreach ( Subtitle sub in l ) 
 			{
-				// Hours beyond 23 wrap into days here and are lost from the output.
 				TimeSpan begin = new TimeSpan (sub.Begin.Time * TimeSpan.TicksPerMillisecond);
 				TimeSpan end = new TimeSpan (sub.End.Time * TimeSpan.TicksPerMillisecond);
 
 				writer.WriteLine (index.ToString());
 				// Begin
-				writer.Write (begin.Hours.ToString());
+				writer.Write (((long) begin.TotalHours).ToString ("00"));
 				writer.Write (":");
-				writer.Write (begin.Minutes.ToString());
+				writer.Write (begin.Minutes.ToString ("00"));
 				writer.Write (":");
-				writer.Write (begin.Seconds.ToString());
+				writer.Write (begin.Seconds.ToString ("00"));
 				writer.Write (",");
-				// Fields are written without zero padding, for example "0:0:1,5" for 1005 ms.
-				writer.Write (begin.Milliseconds.ToString());
+				writer.Write (begin.Milliseconds.ToString ("000"));
 
 				// Separator
 				writer.Write (" --> ");
 
 				// End
-				writer.Write (end.Hours.ToString());
+				writer.Write (((long) end.TotalHours).ToString ("00"));
 				writer.Write (":");
-				writer.Write (end.Minutes.ToString());
+				writer.Write (end.Minutes.ToString ("00"));
 				writer.Write (":");
-				writer.Write (end.Seconds.ToString());
+				writer.Write (end.Seconds.ToString ("00"));
 				writer.Write (",");
-				writer.WriteLine (end.Milliseconds.ToString());
+				writer.WriteLine (end.Milliseconds.ToString ("000"));
 
 				// Text
 				writer.WriteLine( sub.Text );
