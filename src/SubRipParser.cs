@@ -41,10 +41,10 @@ namespace NSubtitles
 					// expecting index
 					case ExpectedField.Subtitle_Index:															
 						char[] delims = new char[] {':', ',', ' '};					
-						// Lines whose number is not the next expected index are skipped, so a gap
-						// in numbering drops every later entry.
+						// Any number of 0 or more starts an entry, so numbering may start at 0 or
+						// skip a number; a line that is no number throws and is skipped.
 						if (Convert.ToInt32 (lineRead.Split( delims) [0], 10) 
-																		== expectedIndex)
+																		>= 0)
 						{
 							expectedIndex++;
 							expectedField = ExpectedField.Subtitle_Timing;							

@@ -66,6 +66,13 @@ public class SubtitlesTests
 		Assert.Equal ("second\r\nline two", subs[1].Text);
 		Assert.Equal (3601000, subs[2].Begin.Time);
 		Assert.Equal ("last", subs.GetByIndex (2).Text);
+
+		// numbering from 0 with a gap, and a bad timing line, lose only the bad entry
+		path = WriteTemp ("0\n00:00:01,000 --> 00:00:02,000\na\n\n2\n00:00:0x,000 --> 00:00:04,000\nbad\n\n"
+			+ "3\n00:00:05,000 --> 00:00:06,000\nb\n");
+		subs = new CSubtitles (path);
+		Assert.Equal (2, subs.Count);
+		Assert.Equal ("b", subs[1].Text);
 	}
 
 	[Fact]
