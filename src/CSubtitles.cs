@@ -176,7 +176,9 @@ namespace NSubtitles
 	
 		public void Seek ( long milliseconds_from_beginning )
 		{
-			// let the pending timer fire at once, the callback does nothing unless playing
+			PlaybackState oldState = State;
+			// pause, so the pending timer fired at once below does nothing
+			State = PlaybackState.Paused;
 			if ( EventTimer != null ) 
 			{
 				// A due time of 0 fires the old timer now; when it runs while not playing it
@@ -185,6 +187,11 @@ namespace NSubtitles
 			}
 
 			PlaybackPosition = milliseconds_from_beginning;
+			// playback goes on from the new position
+			if ( oldState == PlaybackState.Playing )
+			{
+				Play ();
+			}
 		}
 
 		public void Play ( )
@@ -236,10 +243,12 @@ namespace NSubtitles
 		// just setting the state, the event timer will check that and set a new timer
 		public void Pause ( )
 		{			
+			// the position moves only while playing
+			if ( State == PlaybackState.Playing )
+			{
+				PlaybackPosition = GetTickCount() - StartTickCount;
+			}
 			State = PlaybackState.Paused;
-			// Only meaningful after Play; before that StartTickCount is 0 and the position becomes
-			// the raw tick count.
-			PlaybackPosition = GetTickCount() - StartTickCount;
 		}
 			
 		// stop the playback, put the player in the beginning of the file
@@ -322,8 +331,12 @@ Trace.WriteLine ("CSubtitles.TimerEvent: NextActionIndex: " + NextActionIndex.To
 		// start new timer
 		private void SetTimer ( long millis, SubtitleAction action )
 		{
-			// Each call makes a new one-shot timer and overwrites the field, so only the latest
-			// timer can be moved by Seek.
+			// Each call ends the pending timer and makes a new one-shot timer, so only one
+			// timer chain runs and Seek moves its timer.
+			if ( EventTimer != null )
+			{
+				EventTimer.Dispose ();
+			}
 			EventTimer = new Timer ( TimerEvent, action, millis, Timeout.Infinite);			
 		}
 

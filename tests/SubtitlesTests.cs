@@ -150,14 +150,24 @@ public class SubtitlesTests
 		subs.Add (100, 200, "one");
 		subs.Seek (300);
 		Assert.Empty (Play (subs).WaitFor (1, 400));
+
+		// Seek while playing goes on from the new position
+		subs = new CSubtitles ();
+		subs.Add (100, 600, "one");
+		subs.Add (1000, 1200, "two");
+		RecordingOwner owner = Play (subs);
+		owner.WaitFor (1, 5000);
+		Thread.Sleep (100);	// while the end's timer is pending
+		subs.Seek (1100);
+		Assert.Equal (new[] { "SubtitleBegin one", "SubtitleBegin two", "SubtitleEnd two" }, owner.WaitFor (4, 1000));
 	}
 
 	[Fact]
 	public void PauseStopsCallbacksAndStopPlaysFromTheStart ()
 	{
 		CSubtitles subs = new CSubtitles ();
-		subs.Add (100, 200, "one");
-		subs.Add (400, 900, "two");
+		subs.Add (100, 600, "one");
+		subs.Add (800, 1300, "two");
 		RecordingOwner owner = Play (subs);
 		owner.WaitFor (3, 5000);
 		subs.Pause ();
@@ -166,6 +176,13 @@ public class SubtitlesTests
 		subs.Stop ();
 		subs.Play ();
 		Assert.Equal ("SubtitleBegin one", owner.WaitFor (4, 5000)[3]);
+
+		// Play right after Pause shows the subtitle again and runs one timer chain only
+		Thread.Sleep (100);	// while the end's timer is pending
+		subs.Pause ();
+		subs.Play ();
+		Assert.Equal (new[] { "SubtitleBegin one", "SubtitleEnd one", "SubtitleBegin two", "SubtitleBegin one",
+			"SubtitleBegin one", "SubtitleEnd one", "SubtitleBegin two", "SubtitleEnd two" }, owner.WaitFor (9, 2500));
 	}
 
 	// the earlier subtitle's end is skipped when the next one begins before it or right at it
