@@ -25,7 +25,6 @@ namespace NSubtitles
 		{
 			List <Subtitle> subs = new List<Subtitle>();
 			string lineRead;
-			int expectedIndex = 1;
 			ExpectedField expectedField = ExpectedField . Subtitle_Index;
 			StreamReader reader = new StreamReader (filename);
 
@@ -46,7 +45,6 @@ namespace NSubtitles
 						if (Convert.ToInt32 (lineRead.Split( delims) [0], 10) 
 																		>= 0)
 						{
-							expectedIndex++;
 							expectedField = ExpectedField.Subtitle_Timing;							
 						}
 						break;
