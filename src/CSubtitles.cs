@@ -112,21 +112,21 @@ namespace NSubtitles
 
 		public void Remove (int index)
 		{
-			// copy the subtitle list
-			SortedList <Subtitle, Subtitle> subListCopy;
-			// Keeps a reference to the old list, not a copy; it stays intact because SubList is
-			// replaced with a new list before anything is added.
-			subListCopy = SubList;
+			// keep the old subtitle list
+			SortedList <Subtitle, Subtitle> oldSubList;
+			// It stays intact because SubList is replaced with a new list before anything is
+			// added.
+			oldSubList = SubList;
 
 			// and create new list of actions
 			ActionList = new SortedList <SubtitleAction, SubtitleAction> (ActionComparer);
 			SubList = new SortedList <Subtitle, Subtitle>(MasterComparer);
 
-			// add to the new list items from the copy without the removed one
+			// add to the new list items from the old list without the removed one
 			int i = 0;
-			for (i=0; i<subListCopy.Count; i++)
+			for (i=0; i<oldSubList.Count; i++)
 			{
-				Subtitle subtitle = subListCopy.Keys[i];
+				Subtitle subtitle = oldSubList.Keys[i];
 				// The index refers to the sorted order, the same order the indexer and GetByIndex
 				// use.
 				if (i != index) 	// leave out the one with the index
